@@ -94,7 +94,7 @@ public sealed class BrokerKeyAgreement : IDisposable
         }
     }
 
-    private static string NormalizePublicKey(string value, out ECDiffieHellman key)
+    internal static string NormalizePublicKey(string value, out ECDiffieHellman key)
     {
         key = ECDiffieHellman.Create();
         byte[] spki;
