@@ -7,6 +7,8 @@ using System.Text.Json;
 
 namespace TorteTec.Windows;
 
+internal sealed record HostPresenceRegistration(string PresenceToken, string DeviceCode, int ExpiresIn, int PollInterval);
+internal sealed record HostConnectionRequest(string RequestId, string ViewerPublicKey, string ViewerDisplayName, string ViewerIdentityKind, string Reason, int RequestedPermissions, int ExpiresIn);
 internal sealed record BrokerConnectionCreated(string RequestId, string HostPublicKey, string HostDisplayName, string HostIdentityKind, int ExpiresIn, int PollInterval);
 /// <summary>
 /// PairingId and RelayTicket are nullable, so callers must handle their absence.

@@ -331,6 +331,13 @@ internal sealed class CalsazaBrokerClient : IDisposable
 /// </summary>
 internal sealed class CalsazaBrokerException : Exception
 {
+    public CalsazaBrokerException(string error, System.Net.HttpStatusCode statusCode)
+        : base($"Broker request failed with {error} (HTTP {(int)statusCode}).")
+    {
+        Error = error;
+        StatusCode = statusCode;
+    }
+
     public string Error { get; }
     public System.Net.HttpStatusCode StatusCode { get; }
 }

@@ -181,6 +181,22 @@ internal static partial class I18n
     }
 
     /// <summary>
+    /// Reads the code SaveLocale wrote. No file, or one that can't be read, gives null, so
+    /// Initialize falls back to the system culture.
+    /// </summary>
+    private static string? TryReadSavedLocale()
+    {
+        try
+        {
+            return File.Exists(SettingsPath) ? NormalizeLocale(File.ReadAllText(SettingsPath)) : null;
+        }
+        catch (Exception exception) when (exception is IOException or UnauthorizedAccessException)
+        {
+            return null;
+        }
+    }
+
+    /// <summary>
     /// Returns the current catalog's text for a key. Every catalog starts as a copy of English, so
     /// any key English knows always resolves, in the current language or in English where no
     /// translation overrides it. A key unknown to every catalog comes back as the key in square
@@ -530,6 +546,7 @@ internal static partial class I18n
             ["Main.HostWindowClosed"] = "The host window was closed.",
             ["Main.LocalDisconnect"] = "Connection stopped locally.",
             ["Main.WaitingFirstFrame"] = "Waiting for the first image…",
+            ["Main.FrameSaved"] = "Image {0} saved to {1} ({2} × {3}).",
             ["Main.RequestRejected"] = "Request rejected.",
             ["Main.CodeCopied"] = "ID copied. Send it only to someone you trust.",
             ["Main.ClipboardUnavailable"] =
@@ -813,6 +830,7 @@ internal static partial class I18n
             ["Main.LocalDisconnect"] =
                 "اتصال با درخواست محلی قطع شد.",
             ["Main.WaitingFirstFrame"] = "در انتظار اولین تصویر…",
+            ["Main.FrameSaved"] = "تصویر {0} در {1} ذخیره شد ({2} × {3}).",
             ["Main.RequestRejected"] = "درخواست رد شد.",
             ["Main.CodeCopied"] = "کد کپی شد؛ فقط برای فرد مورد اعتماد ارسال کنید.",
             ["Main.ClipboardUnavailable"] =
@@ -1104,6 +1122,7 @@ internal static partial class I18n
             ["Main.HostWindowClosed"] = "Окно хоста закрыто.",
             ["Main.LocalDisconnect"] = "Подключение остановлено локально.",
             ["Main.WaitingFirstFrame"] = "Ожидание первого изображения…",
+            ["Main.FrameSaved"] = "Изображение {0} сохранено в {1} ({2} × {3}).",
             ["Main.RequestRejected"] = "Запрос отклонён.",
             ["Main.CodeCopied"] = "ID скопирован. Отправляйте его только доверенному человеку.",
             ["Main.ClipboardUnavailable"] =
@@ -1262,3 +1281,9 @@ internal static partial class I18n
     /// </summary>
     private static string _locale = "en";
 }
+
+/// <summary>
+/// One entry of the language picker: the code SaveLocale takes and its name in the current
+/// language.
+/// </summary>
+internal sealed record LanguageChoice(string Code, string Name);

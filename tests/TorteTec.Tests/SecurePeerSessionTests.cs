@@ -8,7 +8,8 @@ using TorteTec.Protocol;
 
 namespace TorteTec.Tests;
 
-public sealed class SecurePeerSessionTests(StubServerFixture stub) : IClassFixture<StubServerFixture>
+[Collection("stub")]
+public sealed class SecurePeerSessionTests(StubServerFixture stub)
 {
     [Fact]
     public async Task SessionsWithOnePairingCodeExchangeMessagesInOrder()
