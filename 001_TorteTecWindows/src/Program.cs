@@ -8,7 +8,6 @@
  * with the catalog's error text and exit code 1. Ctrl+C cancels.
  */
 using System.Drawing.Imaging;
-using System.Globalization;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using TorteTec.Protocol;
