@@ -43,7 +43,7 @@ internal static class Program
                 "signin" => await SignInCommandAsync(output, cancellationToken).ConfigureAwait(false),
                 "host" => await HostAsync(args, input, output, cancellationToken).ConfigureAwait(false),
                 "connect" when args.Length > 1 => await ConnectAsync(args, input, output, cancellationToken).ConfigureAwait(false),
-                _ => Usage(error)
+                _ => Usage(output, error)
             };
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)
@@ -73,10 +73,14 @@ internal static class Program
         _ => null
     };
 
-    private static int Usage(TextWriter error)
+    /// <summary>
+    /// A run without a command shows the commands and the languages, the current one marked.
+    /// </summary>
+    private static int Usage(TextWriter output, TextWriter error)
     {
         error.WriteLine("TorteTec language [en|ru|fa] | signin | host [--signin] | " +
                         "connect <ID | pairing code> --reason TEXT [--name NAME] [--control] [--signin]");
+        Language(["language"], output);
         return 1;
     }
 
