@@ -88,7 +88,7 @@ internal static partial class I18n
     /// nothing is cached between calls.
     /// </summary>
     internal static string SettingsPath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "Calsaza Online",
         "TorteTec",
         "locale.txt");
