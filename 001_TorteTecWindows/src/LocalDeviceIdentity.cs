@@ -4,6 +4,7 @@
  * the method, path, Unix-seconds timestamp, a fresh nonce and the payload's SHA-256, newline-joined,
  * so a captured request can't be replayed with another body or at another time.
  */
+using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -54,7 +55,7 @@ internal static class DeviceRequestProof
         ReadOnlySpan<byte> payload)
     {
         var timestamp = DateTimeOffset.UtcNow.ToUnixTimeSeconds().ToString(System.Globalization.CultureInfo.InvariantCulture);
-        var nonce = Convert.ToBase64String(RandomNumberGenerator.GetBytes(16)).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var nonce = Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(16));
         var signed = Encoding.UTF8.GetBytes(string.Join(
             '\n',
             method.Method,

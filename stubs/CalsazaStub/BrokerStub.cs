@@ -6,6 +6,7 @@
  * X-Calsaza-Device-* proof headers; the stand-in can't check the signature or the token, because
  * device activation is not part of this code.
  */
+using System.Buffers.Text;
 using System.Security.Cryptography;
 
 namespace CalsazaStub;
@@ -150,7 +151,7 @@ internal sealed class BrokerStub(RelayHub relay)
             }
 
             var connection = new Connection(
-                Base64Url(RandomNumberGenerator.GetBytes(16)),
+                Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(16)),
                 host,
                 viewerToken,
                 viewer,
@@ -254,10 +255,7 @@ internal sealed class BrokerStub(RelayHub relay)
 
     internal static IResult Error(int status, string error) => Results.Json(new ErrorBody(error), statusCode: status);
 
-    internal static string NewToken() => Base64Url(RandomNumberGenerator.GetBytes(32));
-
-    internal static string Base64Url(byte[] bytes) =>
-        Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+    internal static string NewToken() => Base64Url.EncodeToString(RandomNumberGenerator.GetBytes(32));
 
     private sealed record RegisteredHost(string PresenceToken, string DeviceCode, string DeviceName, string PublicKey, Account? Account);
 
