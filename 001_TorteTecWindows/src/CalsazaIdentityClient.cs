@@ -79,7 +79,7 @@ internal sealed class CalsazaIdentityClient : IDisposable
         prompt(new DeviceLoginPrompt(start.UserCode, verification, start.ExpiresIn));
         status(I18n.T("Identity.OpenBrowser"));
         System.Diagnostics.Process.Start(
-            new System.Diagnostics.ProcessStartInfo(verification.AbsoluteUri) { UseShellExecute = true });
+            new System.Diagnostics.ProcessStartInfo(verification.AbsoluteUri) { UseShellExecute = true })?.Dispose();
         // The deadline counts from after the browser launch, not from when the server issued the
         // code.
         DateTimeOffset deadline = DateTimeOffset.UtcNow.AddSeconds(start.ExpiresIn);
